@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace QuantEngine.Core.Interfaces
+{
+    public interface ICollectionSchemaInitializer
+    {
+        Task InitializeAsync();
+    }
+}

@@ -1,0 +1,10 @@
+namespace QuantEngine.Core.Models
+{
+    public enum CollectionStatus
+    {
+        Running,
+        Completed,
+        CompletedWithErrors,
+        Failed
+    }
+}

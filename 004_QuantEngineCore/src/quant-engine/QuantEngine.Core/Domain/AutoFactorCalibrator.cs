@@ -1,0 +1,10 @@
+using QuantEngine.Core.Interfaces;
+
+namespace QuantEngine.Core.Domain;
+
+public record CalibratedFactorWeight(
+    string FactorId,
+    decimal InitialWeight,
+    decimal CalibratedWeight,
+    bool IsWithinBounds
+);
