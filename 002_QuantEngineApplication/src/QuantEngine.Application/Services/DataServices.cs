@@ -78,7 +78,7 @@ public class KisApiPriceSource : IPriceSource
                 
                 if (rows.Count > 0)
                 {
-                    var latest = rows[0] as Dictionary<string, object?>;
+                    var latest = rows[0] is JsonElement row ? JsonSerializer.Deserialize<Dictionary<string, object?>>(row.GetRawText()) : rows[0] as Dictionary<string, object?>;
                     if (latest != null)
                     {
                         result.ShortTurnoverShare = CoerceFloat(latest.GetValueOrDefault("ssts_vol_rlim"));

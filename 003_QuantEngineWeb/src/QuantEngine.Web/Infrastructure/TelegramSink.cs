@@ -11,12 +11,14 @@ public class TelegramSink : ILogEventSink
 {
     private readonly string _botToken;
     private readonly string _chatId;
+    private readonly string _apiBaseUrl;
     private static readonly HttpClient HttpClient = new HttpClient();
 
-    public TelegramSink(string botToken, string chatId)
+    public TelegramSink(string botToken, string chatId, string apiBaseUrl = "https://api.telegram.org")
     {
         _botToken = botToken;
         _chatId = chatId;
+        _apiBaseUrl = apiBaseUrl;
     }
 
     public void Emit(LogEvent logEvent)
@@ -42,7 +44,7 @@ public class TelegramSink : ILogEventSink
                     parse_mode = "Markdown"
                 };
                 var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                HttpClient.PostAsync($"https://api.telegram.org/bot{_botToken}/sendMessage", content);
+                HttpClient.PostAsync($"{_apiBaseUrl}/bot{_botToken}/sendMessage", content);
             }
             catch { }
         }

@@ -15,7 +15,7 @@ public class PriceDataNormalizer
     public (Dictionary<string, object?> Normalized, Dictionary<string, object?> Audit) NormalizeCollectionRow(
         Dictionary<string, object?> row, 
         PriceSourceResult? kis, 
-        PriceSourceResult? naver, 
+        PriceSourceResult? naver = null, 
         bool includeNaver = false)
     {
         var ticker = row.GetValueOrDefault("Ticker") as string ?? row.GetValueOrDefault("ticker") as string ?? "";

@@ -5,19 +5,6 @@ using System.Linq;
 namespace QuantEngine.Core.QuantEngine;
 
 /// <summary>
-/// Factor scores used for top-N selection and weight allocation
-/// </summary>
-public record FactorScore
-{
-    public double Momentum { get; init; }
-    public double RSI { get; init; }
-    public double Volume { get; init; }
-    public double VolatilityPenalty { get; init; }
-    public double CompositeScore { get; init; }
-    public string Signal { get; init; } = string.Empty;
-}
-
-/// <summary>
 /// Game-Theoretic Portfolio Optimization
 /// </summary>
 public class GameTheoreticPortfolio
