@@ -116,8 +116,8 @@ public class CollectionRepository : ICollectionReadRepository, ICollectionWriteR
 
         var stats = await QuerySingleOrDefaultAsync<dynamic>(@"
                 SELECT
-                    COALESCE(SUM(total_snapshots), 0) as TotalSnapshots,
-                    COALESCE(SUM(total_errors), 0) as TotalErrors
+                    COALESCE(SUM(total_snapshots), 0)::int as ""TotalSnapshots"",
+                    COALESCE(SUM(total_errors), 0)::int as ""TotalErrors""
                 FROM quantengine.kis_collection_runs");
 
         var recentErrors = await QueryListAsync<CollectionErrorRecord>(@"

@@ -355,7 +355,7 @@ public class KisApiClient : IKisApiClient
             AppKey = appKey;
             AppSecret = appSecret;
             Account = account;
-            Domain = account == "real" ? RealDomain : MockDomain;
+            Domain = ReadEnvVar("KIS_API_DOMAIN") ?? (account == "real" ? RealDomain : MockDomain);
         }
 
         public static KisCredentials Load(string account = "mock")

@@ -28,7 +28,7 @@ public class PriceDataNormalizer
 
         if (kis?.Status == "OK")
         {
-            MergeSourceFields(normalized, kis, new[] { "current_price", "open", "high", "low", "volume" });
+            MergeSourceFields(normalized, kis, new[] { "current_price", "open", "high", "low", "volume", "price_status", "error" });
             MergeSourceFields(normalized, kis, new[] { "relative_return_20d", "volume_ratio_5d", "microstructure_pressure", "short_turnover_share" });
         }
 

@@ -86,6 +86,4 @@ public class CreateUserInput
     public string Role { get; set; } = "Admin";
 
     public bool IsActive { get; set; } = true;
-
-    public CreateUserInput Input { get; set; }
 }

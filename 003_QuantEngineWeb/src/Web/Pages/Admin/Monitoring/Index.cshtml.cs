@@ -36,7 +36,7 @@ public class IndexModel : PageModel
 
             // Process ongoing runs (status = 'running')
             OngoingRuns = recentRuns
-                .Where(r => r.Status == "running")
+                .Where(r => string.Equals(r.Status, "running", StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
             // Calculate 24h statistics
@@ -46,8 +46,8 @@ public class IndexModel : PageModel
                 .ToList();
 
             TotalRuns24h = last24hRuns.Count;
-            SuccessRuns24h = last24hRuns.Count(r => r.Status == "completed" && r.TotalSnapshots > 0);
-            FailedRuns24h = last24hRuns.Count(r => r.Status == "failed" || r.TotalSnapshots == 0);
+            SuccessRuns24h = last24hRuns.Count(r => string.Equals(r.Status, "completed", StringComparison.OrdinalIgnoreCase) && r.TotalSnapshots > 0);
+            FailedRuns24h = last24hRuns.Count(r => string.Equals(r.Status, "failed", StringComparison.OrdinalIgnoreCase) || r.TotalSnapshots == 0);
 
             // Get recent errors from collection runs
             var allErrors = new List<CollectionErrorRecord>();
