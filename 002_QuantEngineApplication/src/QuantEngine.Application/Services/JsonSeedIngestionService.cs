@@ -24,7 +24,7 @@ public sealed class JsonSeedIngestionService
         foreach (var row in rows)
         {
             if (!row.TryGetValue("Ticker", out var ticker) || string.IsNullOrWhiteSpace(ticker?.ToString())) { errors++; continue; }
-            var tickerText = ticker.ToString()!;
+            var tickerText = ticker.ToString()!.Trim('"');
             await _repository.SaveSnapshotAsync(new CollectionSnapshotRecord(runId, "data_feed", tickerText, "json_seed", JsonSerializer.Serialize(row), startedAt.ToString("O"), ""));
         }
         var finishedAt = DateTimeOffset.UtcNow;
