@@ -120,9 +120,9 @@ public static class StandInServer
             return Results.Json(Merge(new Dictionary<string, object> { ["rt_cd"] = "0", ["msg_cd"] = "MCA00000", ["msg1"] = "정상처리 되었습니다." }, body));
         });
 
-        app.MapPost("/bot{token}/sendMessage", async (string token, HttpRequest request) =>
+        app.MapPost("/{botToken}/sendMessage", async (string botToken, HttpRequest request) =>
         {
-            if (string.IsNullOrEmpty(config["TelegramToken"]) || token != config["TelegramToken"])
+            if (string.IsNullOrEmpty(config["TelegramToken"]) || botToken != "bot" + config["TelegramToken"])
             {
                 return Results.Json(new { ok = false, error_code = 401, description = "Unauthorized" }, statusCode: 401);
             }
