@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using QuantEngine.Application.Interfaces;
+using QuantEngine.Application.Services;
 using Xunit;
 
 namespace QuantEngine.Tests;
@@ -29,15 +30,11 @@ public class CollectionTests
         return JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(payload)!;
     }
 
-    private async Task<CollectionRunResultView> RunAsync(string runId, params string[] tickers)
+    private async Task<CollectionRunResult> RunAsync(string runId, params string[] tickers)
     {
         using var scope = _app.Factory.Services.CreateScope();
-        var orchestrator = scope.ServiceProvider.GetRequiredService<ICollectionOrchestrator>();
-        var result = await orchestrator.RunCollectionAsync(runId, "mock", tickers.ToList());
-        return new CollectionRunResultView(result.Status, result.SuccessCount, result.ErrorCount);
+        return await scope.ServiceProvider.GetRequiredService<ICollectionOrchestrator>().RunCollectionAsync(runId, "mock", tickers.ToList());
     }
-
-    private sealed record CollectionRunResultView(string Status, int SuccessCount, int ErrorCount);
 
     [Fact]
     public async Task Start_page_enqueues_a_run_that_collects_every_ticker_from_the_stand_in()
