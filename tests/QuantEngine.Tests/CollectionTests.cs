@@ -77,7 +77,10 @@ public class CollectionTests
 
         Assert.Equal(("COMPLETED", 2, 0), (result.Status, result.SuccessCount, result.ErrorCount));
         var snapshot = await SnapshotAsync(runId, "900001");
-        Assert.Equal(2.5, snapshot["short_turnover_share"].GetDouble());
+        // The program asks the short-sale window up to the machine's local date; the stand-in knows bars up to the KST date.
+        var localToday = DateOnly.FromDateTime(DateTime.Now);
+        var askedDay = localToday < AppFixture.KstToday ? localToday : AppFixture.KstToday;
+        Assert.Equal(2.5 + AppFixture.KstToday.DayNumber - askedDay.DayNumber, snapshot["short_turnover_share"].GetDouble());
         Assert.Equal("OK", snapshot["price_status"].GetString());
 
         var day = AppFixture.KstToday.ToDateTime(TimeOnly.MinValue);
@@ -135,6 +138,9 @@ public class CollectionTests
         Assert.True(File.Exists(Path.Combine(auditRoot, "reports", $"weekly-report-{DateTime.UtcNow:yyyyMMdd}.json")));
         Assert.True(File.Exists(Path.Combine(auditRoot, "reports", $"monthly-optimization-{DateTime.UtcNow:yyyyMMdd}.json")));
         Assert.Contains("\"ResourceKey\":\"005930\"", File.ReadAllText(Path.Combine(auditRoot, "fetch-price.jsonl")));
+        var fetchRunId = await AppFixture.ScalarAsync<string>(
+            "SELECT run_id FROM quantengine.kis_collection_snapshots WHERE run_id LIKE 'fetch-005930-%' AND ticker = '005930' LIMIT 1");
+        Assert.Contains($"Detail?runId={fetchRunId}", await client.GetStringAsync("/Admin/Collection"));
         Assert.Contains("Succeeded", await client.GetStringAsync("/Admin/Operations"));
     }
 

@@ -330,7 +330,10 @@ public class SchedulerService
                 throw new InvalidOperationException($"Ticker {normalizedTicker} is not present in the current collection universe.");
             }
 
-            await Task.Delay(25);
+            using var scope = _scopeFactory.CreateScope();
+            var orchestrator = scope.ServiceProvider.GetRequiredService<ICollectionOrchestrator>();
+            await orchestrator.RunCollectionAsync($"fetch-{normalizedTicker}-{DateTime.Now:yyyyMMdd-HHmmss}",
+                _configuration["Kis:AccountMode"] ?? "mock", new List<string> { normalizedTicker });
 
             _logger.LogInformation("Price fetched successfully for {Ticker}", ticker);
             AppendAudit(new SchedulerJobExecutionAudit(
