@@ -132,6 +132,10 @@ public static class StandInServer
             {
                 return Results.Json(new { ok = false, error_code = 400, description = "Bad Request: chat_id and text are required" }, statusCode: 400);
             }
+            if (message.TryGetProperty("parse_mode", out var parseMode) && parseMode.GetString() == "Markdown" && !IsClosedMarkdown(text.GetString() ?? ""))
+            {
+                return Results.Json(new { ok = false, error_code = 400, description = "Bad Request: can't parse entities" }, statusCode: 400);
+            }
 
             var outbox = config["TelegramOutbox"] ?? "telegram_outbox.jsonl";
             lock (outboxLock)
@@ -142,6 +146,30 @@ public static class StandInServer
         });
 
         return app;
+    }
+
+    // Legacy Markdown as Telegram reads it: _ * ` open an entity that the same mark closes, [ a link that ] closes;
+    // outside an entity a backslash makes the next mark plain text.
+    private static bool IsClosedMarkdown(string text)
+    {
+        char? open = null;
+        for (var i = 0; i < text.Length; i++)
+        {
+            var c = text[i];
+            if (open == null && c == '\\' && i + 1 < text.Length && "_*`[".Contains(text[i + 1]))
+            {
+                i++;
+            }
+            else if (open == null && "_*`[".Contains(c))
+            {
+                open = c == '[' ? ']' : c;
+            }
+            else if (open == c)
+            {
+                open = null;
+            }
+        }
+        return open == null;
     }
 
     private sealed record DailyBar(DateOnly Date, decimal Open, decimal High, decimal Low, decimal Close, long Volume, decimal ShortShare);

@@ -22,7 +22,7 @@ public class ApiEndpointTests
     [Fact]
     public async Task Auth_login_answers_200_for_a_valid_account_and_401_otherwise()
     {
-        using var api = _app.Browser("127.0.0.21");
+        using var api = await _app.SignedInAdminAsync("127.0.0.21");
         var username = NewName("auth");
         (await api.PostAsJsonAsync("/api/users", new { username, password = "Valid1234", role = "Operator" })).EnsureSuccessStatusCode();
 
@@ -42,10 +42,12 @@ public class ApiEndpointTests
     [Fact]
     public async Task User_api_creates_updates_deactivates_and_resets_passwords()
     {
-        using var api = _app.Browser("127.0.0.22");
+        using var api = await _app.SignedInAdminAsync("127.0.0.22");
         var username = NewName("api");
+        Task<string> StoredHash() => AppFixture.ScalarAsync<string>("SELECT password_hash FROM quantengine.workspace_account WHERE username = @username", new { username });
 
         Assert.Equal(HttpStatusCode.OK, (await api.PostAsJsonAsync("/api/users", new { username, password = "First1234", role = "Viewer" })).StatusCode);
+        Assert.StartsWith("$2", await StoredHash());
         Assert.Equal(HttpStatusCode.BadRequest, (await api.PostAsJsonAsync("/api/users", new { username, password = "First1234", role = "Viewer" })).StatusCode);
         var invalid = await api.PostAsJsonAsync("/api/users", new { username = "ab", password = "x", role = "Root" });
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
@@ -56,6 +58,7 @@ public class ApiEndpointTests
         var updated = await api.PutAsJsonAsync("/api/users", new { username, password = "Second1234", role = "Admin", isActive = true });
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         Assert.Equal(HttpStatusCode.Redirect, (await AppFixture.SignInAsync(_app.Browser("127.0.0.23"), username, "Second1234")).StatusCode);
+        Assert.StartsWith("$2", await StoredHash());
         Assert.Equal(HttpStatusCode.NotFound, (await api.PutAsJsonAsync("/api/users", new { username = NewName("none"), role = "Admin", isActive = true })).StatusCode);
 
         var deleted = await api.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/users") { Content = JsonContent.Create(new { username }) });
@@ -67,6 +70,14 @@ public class ApiEndpointTests
         Assert.Equal(HttpStatusCode.Redirect, (await AppFixture.SignInAsync(_app.Browser("127.0.0.23"), username, "Third1234")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await api.PostAsJsonAsync("/api/admin/reset-password", new { username = "", newPassword = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.PostAsJsonAsync("/api/admin/reset-password", new { username = NewName("none"), newPassword = "Third1234" })).StatusCode);
+
+        using var anonymous = _app.Browser("127.0.0.22");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/users", new { username = NewName("anon"), password = "Anon1234", role = "Admin" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.GetAsync("/api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.PutAsJsonAsync("/api/users", new { username, password = "Anon1234", role = "Admin", isActive = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/users") { Content = JsonContent.Create(new { username }) })).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.PostAsJsonAsync("/api/admin/reset-password", new { username, newPassword = "Anon1234" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await AppFixture.SignInAsync(_app.Browser("127.0.0.23"), username, "Third1234")).StatusCode);
     }
 
     [Fact]
@@ -112,7 +123,7 @@ public class ApiEndpointTests
     public async Task Excel_upload_streams_rows_into_market_raw_history()
     {
         var ticker = "9" + Random.Shared.Next(10_000_000, 99_999_999);
-        using var api = _app.Browser("127.0.0.26");
+        using var api = await _app.SignedInAdminAsync("127.0.0.26");
         using var form = new MultipartFormDataContent();
         var file = new ByteArrayContent(BuildXlsx(new object[][]
         {
@@ -123,10 +134,11 @@ public class ApiEndpointTests
         file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
         form.Add(file, "file", "market.xlsx");
 
+        Assert.Equal(HttpStatusCode.Redirect, (await _app.Browser("127.0.0.26").PostAsync("/api/admin/market/upload-excel-stream", form)).StatusCode);
         var response = await api.PostAsync("/api/admin/market/upload-excel-stream", form);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(1, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("processedCount").GetInt32());
-        Assert.Equal(0.05m, await AppFixture.ScalarAsync<decimal>("SELECT disparate_ratio FROM quantengine.market_raw_history WHERE ticker = @ticker", new { ticker }));
+        Assert.Equal(0.05m, await AppFixture.ScalarAsync<decimal>("SELECT SUM(disparate_ratio) FROM quantengine.market_raw_history WHERE ticker = @ticker", new { ticker }));
 
         using var empty = new MultipartFormDataContent { { new StringContent("x"), "note" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await api.PostAsync("/api/admin/market/upload-excel-stream", empty)).StatusCode);
@@ -144,7 +156,12 @@ public class ApiEndpointTests
                 $"INSERT INTO quantengine.factor_version_history (factor_id, calibration_state) VALUES ('{factorId}', 'DRAFT');", conn).ExecuteNonQueryAsync();
         }
 
-        using var api = _app.Browser("127.0.0.27");
+        using var anonymous = _app.Browser("127.0.0.27");
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.GetAsync("/api/admin/reports/export-factor-olap-stream")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await anonymous.PostAsJsonAsync("/api/admin/factors/update-threshold", new { factorId, calibrationState = "CALIBRATED", thresholdParamsJson = "{}" })).StatusCode);
+        Assert.Equal("DRAFT", await AppFixture.ScalarAsync<string>("SELECT calibration_state FROM quantengine.factor_version_history WHERE factor_id = @factorId", new { factorId }));
+
+        using var api = await _app.SignedInAdminAsync("127.0.0.27");
         var csv = await api.GetStringAsync("/api/admin/reports/export-factor-olap-stream");
         Assert.Contains("Ticker,AsOfDate,FactorId,Score,State", csv);
         Assert.Contains($"005930,2026-12-01,{factorId},0.75,FINAL", csv);

@@ -36,6 +36,7 @@ public sealed class AppFixture : IAsyncLifetime
 
     private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "quantengine-tests-" + Guid.NewGuid().ToString("N"));
     private WebApplication? _standIn;
+    private HttpClient? _admin;
 
     public string TelegramOutbox => Path.Combine(_dataDir, "telegram_outbox.jsonl");
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
@@ -75,6 +76,13 @@ public sealed class AppFixture : IAsyncLifetime
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
             builder.ConfigureServices(services => services.AddSingleton<Microsoft.AspNetCore.Hosting.IStartupFilter, ClientIpStartupFilter>()));
         _ = Factory.Server;
+
+        // The first account is created without a cookie, as the README's first sign-in does; later ones by that admin.
+        await using (var conn = Db())
+        {
+            await conn.ExecuteAsync("DELETE FROM quantengine.workspace_account");
+        }
+        _admin = await SignedInAdminAsync();
     }
 
     public async Task DisposeAsync()
@@ -122,8 +130,8 @@ public sealed class AppFixture : IAsyncLifetime
     public async Task<HttpClient> SignedInAdminAsync(string ip = "127.0.0.10")
     {
         var username = "admin_" + Guid.NewGuid().ToString("N")[..8];
-        using var api = Browser(ip);
-        (await api.PostAsJsonAsync("/api/users", new { username, password = "Admin1234", role = "Admin" })).EnsureSuccessStatusCode();
+        using var anonymous = Browser(ip);
+        (await (_admin ?? anonymous).PostAsJsonAsync("/api/users", new { username, password = "Admin1234", role = "Admin" })).EnsureSuccessStatusCode();
         var client = Browser(ip);
         var response = await SignInAsync(client, username, "Admin1234");
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);

@@ -28,6 +28,8 @@ public class CoreFormulaTests
         Assert.Equal(1.5, stop.AtrMultiplier);
         Assert.Equal("PASS", stop.StopPriceStatus);
         Assert.Equal("NO_STOP_PRICE", ExitDecisions.ComputeStopPriceCore(null, 500).StopPriceStatus);
+        var noAtr = ExitDecisions.ComputeStopPriceCore(10000, null, 10000, 1.5);
+        Assert.Equal((9200.0, true), (noAtr.StopPrice!.Value, noAtr.StopPriceStatus.StartsWith("DATA_MISSING")));
 
         var exit = ExitDecisions.ComputeStopActionLadder(new Dictionary<string, object> { ["rw_partial"] = 4 });
         Assert.Equal(("EXIT_100", "RW_EXIT_STRONG", 1.0), (exit.Action, exit.Reason, exit.Priority));
@@ -150,6 +152,7 @@ public class CoreFormulaTests
 
         var rising = Enumerable.Range(0, 21).Select(i => 100m + i).ToList();
         Assert.Equal(100, engine.CalculateRSI(rising));
+        Assert.Equal(100, engine.CalculateRSI(Enumerable.Range(0, 15).Select(i => 130m - i).Concat(rising).ToList()));
         Assert.Equal(19.0 / 101.0, engine.CalculateMomentum(rising), 6);
     }
 
@@ -173,7 +176,8 @@ public class CoreFormulaTests
         Assert.Equal("BREACH_IMMEDIATE_EXIT", breach["gate"]);
         Assert.Equal(0.1, (double)breach["value"]!, 6);
         Assert.StartsWith("DATA_MISSING", (string)FormulaCanonicalCoverage.TickNormV1(new Dictionary<string, object?>())["gate"]!);
-        Assert.Equal("PASS", FormulaCanonicalCoverage.DfgV1(new Dictionary<string, object?> { ["cycle_detected"] = "true" })["gate"]);
+        Assert.Equal("BLOCK", FormulaCanonicalCoverage.DfgV1(new Dictionary<string, object?> { ["cycle_detected"] = "true" })["gate"]);
+        Assert.Equal("PASS", FormulaCanonicalCoverage.DfgV1(new Dictionary<string, object?> { ["cycle_detected"] = false })["gate"]);
         Assert.Equal("BLOCK", FormulaCanonicalCoverage.AntiChaseV1(new Dictionary<string, object?> { ["velocity_1d"] = 3.5, ["velocity_threshold"] = 3 })["gate"]);
     }
 
@@ -189,6 +193,10 @@ public class CoreFormulaTests
         Assert.Equal(7.5, injected["mrs_score"]);
         Assert.Equal(60.0, injected["cla_score"]);
         Assert.Equal("FRESH", injected["data_freshness_status"]);
+
+        var stale = HarnessInjector.InjectComputedHarness(
+            new Dictionary<string, object> { ["data_freshness_status"] = "STALE", ["intraday_scope"] = "AFTER_HOURS" }, new List<AccountSnapshot>(), new List<Setting>());
+        Assert.Equal(("STALE", "AFTER_HOURS"), ((string)stale["data_freshness_status"], (string)stale["intraday_scope"]));
     }
 
     [Fact]

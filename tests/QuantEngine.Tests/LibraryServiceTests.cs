@@ -132,7 +132,7 @@ public class LibraryServiceTests
 
         var sourceVersion = NewId("factors");
         await service.AppendFactorOutputsAsync("005930", sourceVersion, outputs);
-        Assert.Equal(7L, await AppFixture.ScalarAsync<long>("SELECT COUNT(DISTINCT factor_id) FROM engine_history.factor_output_history WHERE source_version = @sourceVersion", new { sourceVersion }));
+        Assert.Equal(7L, await AppFixture.ScalarAsync<long>("SELECT COUNT(DISTINCT factor_id) FROM engine_history.factor_output_history WHERE source_version = @sourceVersion AND provenance->>'instrument_id' = '005930'", new { sourceVersion }));
         Assert.True(File.Exists(Path.Combine(AppFixture.RepoRoot, "Temp", "factor_audit", "005930.jsonl")));
         await Assert.ThrowsAsync<ArgumentException>(() => service.AppendFactorOutputsAsync(" ", sourceVersion, outputs));
     }
@@ -224,6 +224,11 @@ public class LibraryServiceTests
         Assert.Contains("<td>880001</td>", snapshots);
         Assert.Contains("Chips", snapshots);
         Assert.Contains("COMPLETED", await client.GetStringAsync($"/Admin/Collection/Detail?runId={runId}"));
+
+        // A status-only update keeps the finish time and totals.
+        await new CollectionRepository(_db).UpdateRunStatusAsync(runId, "REVIEWED");
+        Assert.Equal("REVIEWED 2 0 true", await AppFixture.ScalarAsync<string>(
+            "SELECT status || ' ' || total_snapshots || ' ' || total_errors || ' ' || (finished_at IS NOT NULL) FROM quantengine.kis_collection_runs WHERE run_id = @runId", new { runId }));
     }
 
     [Fact]

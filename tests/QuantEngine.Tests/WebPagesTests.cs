@@ -35,7 +35,7 @@ public class WebPagesTests
     public async Task Wrong_password_is_refused_and_five_failures_lock_the_ip()
     {
         var username = "lock_" + Guid.NewGuid().ToString("N")[..8];
-        using var api = _app.Browser("127.0.0.12");
+        using var api = await _app.SignedInAdminAsync("127.0.0.12");
         (await api.PostAsJsonAsync("/api/users", new { username, password = "Right1234", role = "Viewer" })).EnsureSuccessStatusCode();
 
         var client = _app.Browser("127.0.0.12");
@@ -147,6 +147,7 @@ public class WebPagesTests
         Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
 
         var view = await client.GetStringAsync($"/Admin/Database?tableName={table}");
+        Assert.Contains("새 데이터 행이 성공적으로 추가되었습니다.", WebUtility.HtmlDecode(view));
         Assert.Contains("Primary key: session_token_hash", view);
         Assert.Contains(hash, view);
 
@@ -156,5 +157,17 @@ public class WebPagesTests
         var saved = await AppFixture.PostFormAsync(client, $"/Admin/Database?tableName={table}", edit, $"/Admin/Database?handler=SaveRow");
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
         Assert.Equal("Viewer", await AppFixture.ScalarAsync<string>("SELECT role FROM quantengine.workspace_session WHERE session_token_hash = @hash", new { hash }));
+
+        // A bigint key, timestamptz and jsonb columns, and a NULL column shown as "null" and posted back unchanged.
+        const string typedTable = "engine_history.market_raw_history";
+        var id = (await AppFixture.ScalarAsync<long>($"INSERT INTO {typedTable} (source_id) VALUES ('db-source') RETURNING id")).ToString();
+        var typed = new Dictionary<string, string>
+        {
+            ["tableName"] = typedTable, ["pkColumn"] = "id", ["pkValue"] = id, ["id"] = id, ["source_id"] = "db-source-2",
+            ["observed_at"] = "2026-12-01T09:00:00Z", ["field_value"] = "null", ["provenance"] = "{\"edited\": true}",
+        };
+        await AppFixture.PostFormAsync(client, $"/Admin/Database?tableName={typedTable}", typed, "/Admin/Database?handler=SaveRow");
+        Assert.Contains("행 데이터가 성공적으로 수정되었습니다.", WebUtility.HtmlDecode(await client.GetStringAsync($"/Admin/Database?tableName={typedTable}")));
+        Assert.Equal("db-source-2 true", await AppFixture.ScalarAsync<string>($"SELECT source_id || ' ' || (field_value IS NULL) FROM {typedTable} WHERE id = {id}"));
     }
 }

@@ -58,7 +58,7 @@ public class FactorEngine
         if (prices.Count < period + 1)
             return 50;
 
-        var changes = prices.Zip(prices.Skip(1), (a, b) => b - a).ToList();
+        var changes = prices.Zip(prices.Skip(1), (a, b) => b - a).TakeLast(period).ToList();
         var gains = changes.Where(c => c > 0).Sum();
         var losses = Math.Abs(changes.Where(c => c < 0).Sum());
 

@@ -71,18 +71,19 @@ public class MarketDataRepository : IMarketDataRepository
     {
         if (!stockIds.Any()) return new Dictionary<int, MarketDataSnapshot>();
 
-        var sql = @"
+        var sql = $@"
             WITH latest AS (
                 SELECT stock_id, MAX(recorded_at) as latest_time
                 FROM quantengine.market_data
-                WHERE stock_id = ANY(@stock_ids)
+                WHERE stock_id = ANY(@stock_ids){(asOf.HasValue ? " AND recorded_at <= @as_of" : "")}
                 GROUP BY stock_id
             )
-            SELECT md.* FROM quantengine.market_data md
-            INNER JOIN latest l ON md.stock_id = l.stock_id AND md.recorded_at = l.latest_time";
+            SELECT DISTINCT ON (md.stock_id) md.* FROM quantengine.market_data md
+            INNER JOIN latest l ON md.stock_id = l.stock_id AND md.recorded_at = l.latest_time
+            ORDER BY md.stock_id, md.id DESC";
 
         var results = await _connection.QueryAsync<MarketDataSnapshot>(sql,
-            new { stock_ids = stockIds.ToList() });
+            new { stock_ids = stockIds.ToList(), as_of = asOf });
 
         return results.ToDictionary(r => r.StockId);
     }
@@ -98,11 +99,11 @@ public class MarketDataRepository : IMarketDataRepository
                 ask_price_1, ask_volume_1, bid_price_1, bid_volume_1,
                 volume, trade_amount, individual_buy_volume, institutional_buy_volume, 
                 foreign_buy_volume, collected_at, notes)
-            VALUES (@stock_id, @source_id, @recorded_at, @current_price, @open_price, 
-                @high_price, @low_price, @close_price, @ask_price_1, @ask_volume_1, 
-                @bid_price_1, @bid_volume_1, @volume, @trade_amount, 
-                @individual_buy_volume, @institutional_buy_volume, @foreign_buy_volume,
-                @collected_at, @notes) RETURNING id";
+            VALUES (@StockId, @SourceId, @RecordedAt, @CurrentPrice, @OpenPrice, 
+                @HighPrice, @LowPrice, @ClosePrice, @AskPrice1, @AskVolume1, 
+                @BidPrice1, @BidVolume1, @Volume, @TradeAmount, 
+                @IndividualBuyVolume, @InstitutionalBuyVolume, @ForeignBuyVolume,
+                @CollectedAt, @Notes) RETURNING id";
 
         return await _connection.QuerySingleAsync<int>(sql, snapshot);
     }

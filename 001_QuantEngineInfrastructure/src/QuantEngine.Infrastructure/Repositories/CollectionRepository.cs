@@ -52,7 +52,8 @@ public class CollectionRepository : ICollectionReadRepository, ICollectionWriteR
     {
         await ExecuteAsync(@"
                 UPDATE quantengine.kis_collection_runs
-                SET status = @Status, finished_at = @FinishedAt, total_snapshots = @TotalSnapshots, total_errors = @TotalErrors, updated_at = @UpdatedAt
+                SET status = @Status, finished_at = COALESCE(@FinishedAt, finished_at), total_snapshots = COALESCE(@TotalSnapshots, total_snapshots),
+                    total_errors = COALESCE(@TotalErrors, total_errors), updated_at = @UpdatedAt
                 WHERE run_id = @RunId",
             new { runId, status, finishedAt, totalSnapshots, totalErrors, updatedAt = DateTime.UtcNow.ToString("o") });
     }

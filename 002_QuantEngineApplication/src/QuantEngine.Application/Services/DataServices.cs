@@ -210,6 +210,7 @@ public class KisDataCollectionOrchestrator : ICollectionOrchestrator
     private readonly SourcePriorityResolver _priorityResolver;
     private readonly Microsoft.Extensions.Logging.ILogger<KisDataCollectionOrchestrator> _logger;
     private readonly IRuntimeAuditTrailService _auditTrail;
+    private static readonly object LineageFileLock = new();
 
     /// <summary>
     /// Provider for current UTC date and time. Can be substituted in tests.
@@ -618,7 +619,10 @@ public class KisDataCollectionOrchestrator : ICollectionOrchestrator
                     timestamp = DataNormalizationHelper.KstNowIso()
                 };
 
-                File.AppendAllText(lineageFile, JsonSerializer.Serialize(lineageEvent) + "\n");
+                lock (LineageFileLock)
+                {
+                    File.AppendAllText(lineageFile, JsonSerializer.Serialize(lineageEvent) + "\n");
+                }
             }
         }
         catch (Exception ex)

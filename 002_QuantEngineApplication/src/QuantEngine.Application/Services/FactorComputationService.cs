@@ -56,49 +56,56 @@ public sealed class FactorComputationService
             outputs.Momentum20D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "momentum_60d",
             sourceVersion,
             outputs.Momentum60D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "momentum_120d",
             sourceVersion,
             outputs.Momentum120D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "atr_20pct",
             sourceVersion,
             outputs.Atr20Pct,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "stdev_20d",
             sourceVersion,
             outputs.StDev20D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "beta_60d",
             sourceVersion,
             outputs.Beta60D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
         await _history.AppendFactorOutputAsync(
             "rs_20d",
             sourceVersion,
             outputs.Rs20D,
             "PASS",
             sourceVersion,
-            when);
+            when,
+            ticker);
 
         _auditTrail.Append("factor_audit", ticker, new FactorComputationAudit(
             ticker,

@@ -80,7 +80,8 @@ public class HistoryIngestionService
         double outputValue,
         string outputGate,
         string? sourceVersion = null,
-        DateTimeOffset? observedAt = null)
+        DateTimeOffset? observedAt = null,
+        string? instrumentId = null)
     {
         factorId = RequireValue(factorId, nameof(factorId));
         factorVersion = RequireValue(factorVersion, nameof(factorVersion));
@@ -97,6 +98,7 @@ public class HistoryIngestionService
             ["source_version"] = sourceVersion,
             ["provenance"] = new Dictionary<string, object?>
             {
+                ["instrument_id"] = NormalizeOptional(instrumentId),
                 ["factor_id"] = factorId,
                 ["factor_version"] = factorVersion,
                 ["output_value"] = outputValue,

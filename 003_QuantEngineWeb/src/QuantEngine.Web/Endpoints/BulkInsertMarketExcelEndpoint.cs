@@ -23,7 +23,7 @@ public class BulkInsertMarketExcelEndpoint : EndpointWithoutRequest
     {
         Post("/api/admin/market/upload-excel-stream");
         AllowFileUploads(dontAutoBindFormData: false);
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

@@ -18,7 +18,7 @@ public class ExportStreamingFactorOlapEndpoint : EndpointWithoutRequest
     public override void Configure()
     {
         Get("/api/admin/reports/export-factor-olap-stream");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

@@ -29,7 +29,7 @@ public class UpdateFactorThresholdEndpoint : Endpoint<UpdateThresholdRequest, Up
     public override void Configure()
     {
         Post("/api/admin/factors/update-threshold");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
     }
 
     public override async Task HandleAsync(UpdateThresholdRequest req, CancellationToken ct)

@@ -29,10 +29,10 @@ public class TelegramSink : ILogEventSink
             sb.AppendLine($"🚨 **QuantEngine Error Log**");
             sb.AppendLine($"• Timestamp: {logEvent.Timestamp:yyyy-MM-dd HH:mm:ss}");
             sb.AppendLine($"• Level: {logEvent.Level}");
-            sb.AppendLine($"• Message: {logEvent.RenderMessage()}");
+            sb.AppendLine($"• Message: {EscapeMarkdown(logEvent.RenderMessage())}");
             if (logEvent.Exception != null)
             {
-                sb.AppendLine($"• Exception: {logEvent.Exception.Message}");
+                sb.AppendLine($"• Exception: {EscapeMarkdown(logEvent.Exception.Message)}");
             }
 
             try
@@ -49,4 +49,8 @@ public class TelegramSink : ILogEventSink
             catch { }
         }
     }
+
+    // Telegram's legacy Markdown mode takes _ * ` [ as entity marks unless they are escaped with a backslash.
+    private static string EscapeMarkdown(string text) =>
+        text.Replace("_", "\\_").Replace("*", "\\*").Replace("`", "\\`").Replace("[", "\\[");
 }

@@ -8,7 +8,7 @@ namespace QuantEngine.Web.Services;
 
 /// <summary>
 /// Checks admin credentials against quantengine.workspace_account, with per-IP lockout.
-/// Accepts the three hash forms the account writers use: BCrypt, enhanced BCrypt and SHA-256 hex.
+/// Accepts the three hash forms the account writers use or used: BCrypt, enhanced BCrypt and (older accounts) SHA-256 hex.
 /// </summary>
 public class AuthService
 {

@@ -28,6 +28,7 @@ public class SchedulerService
     private readonly GatherTradingDataParser _parser;
     private readonly SchedulerServiceOptions _options;
     private readonly string _auditRoot;
+    private static readonly object AuditFileLock = new();
 
     public SchedulerService(
         ILogger<SchedulerService> logger,
@@ -69,7 +70,10 @@ public class SchedulerService
         Directory.CreateDirectory(_auditRoot);
         var auditFile = Path.Combine(_auditRoot, $"{audit.JobId}.jsonl");
         var line = JsonSerializer.Serialize(audit, new JsonSerializerOptions { WriteIndented = false });
-        File.AppendAllText(auditFile, line + Environment.NewLine);
+        lock (AuditFileLock)
+        {
+            File.AppendAllText(auditFile, line + Environment.NewLine);
+        }
     }
 
     private async Task<T> ExecuteWithAuditAsync<T>(string jobId, Func<Task<T>> action, Func<T>? fallback = null, string? resourceKey = null)

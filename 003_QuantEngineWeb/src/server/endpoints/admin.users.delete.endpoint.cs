@@ -12,7 +12,7 @@ public class DeleteUserEndpoint : Endpoint<DeleteUserRequest>
     public override void Configure()
     {
         Delete("/api/users");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
         Description(d => d
             .Produces(200)
             .Produces(404)

@@ -13,7 +13,7 @@ public class UpdateUserEndpoint : Endpoint<UpdateUserRequest, UserDto>
     public override void Configure()
     {
         Put("/api/users");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
         Description(d => d
             .Produces<UserDto>(200)
             .Produces(404)
@@ -37,9 +37,7 @@ public class UpdateUserEndpoint : Endpoint<UpdateUserRequest, UserDto>
 
             if (!string.IsNullOrWhiteSpace(req.Password))
             {
-                var hashBytes = System.Security.Cryptography.SHA256.HashData(
-                    System.Text.Encoding.UTF8.GetBytes(req.Password));
-                existing.PasswordHash = Convert.ToHexString(hashBytes);
+                existing.PasswordHash = BCrypt.Net.BCrypt.HashPassword(req.Password);
             }
 
             var ok = await _repo.UpsertAccountAsync(existing);

@@ -43,7 +43,7 @@ public static class ExitDecisions
             return result;
         }
 
-        if (!IsValidNumber(atr20) && !IsValidNumber(atrMultiplier))
+        if (!IsValidNumber(atr20))
         {
             result.StopPrice = entryPrice!.Value * 0.92;
             result.StopPriceStatus = "DATA_MISSING — 하네스 업데이트 필요";

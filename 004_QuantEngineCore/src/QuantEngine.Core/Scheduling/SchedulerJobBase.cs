@@ -50,12 +50,19 @@ public abstract class SchedulerJobBase
                 startTime,
                 DateTime.UtcNow,
                 stopwatch.ElapsedMilliseconds,
-                true,
+                result.Succeeded,
                 result.Message,
                 result.Data,
                 null);
 
-            await OnCompletedAsync(executionResult);
+            if (result.Succeeded)
+            {
+                await OnCompletedAsync(executionResult);
+            }
+            else
+            {
+                await OnFailedAsync(executionResult);
+            }
             return executionResult;
         }
         catch (OperationCanceledException ex)

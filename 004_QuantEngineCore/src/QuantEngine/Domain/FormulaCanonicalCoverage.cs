@@ -18,7 +18,7 @@ public static class FormulaCanonicalCoverage
         return Result("CASH_RECOVERY_V1", recovered.Value >= shortfall.Value ? "PASS" : "LIMITED", recovered.Value);
     }
     public static Dictionary<string, object?> ComprehensiveProposalV1(IReadOnlyDictionary<string, object?> input) => GateFromInputs("COMPREHENSIVE_PROPOSAL_V1", input, "proposal_gate");
-    public static Dictionary<string, object?> DfgV1(IReadOnlyDictionary<string, object?> input) => GateFromInputs("DFG_V1", input, "cycle_detected", invert: true);
+    public static Dictionary<string, object?> DfgV1(IReadOnlyDictionary<string, object?> input) => GateFromInputs("DFG_V1", input, "cycle_detected");
     public static Dictionary<string, object?> IntradayV1(IReadOnlyDictionary<string, object?> input) => GateFromInputs("INTRADAY_V1", input, "intraday_restriction_gate");
     public static Dictionary<string, object?> PortfolioHealthV1(IReadOnlyDictionary<string, object?> input) => GateFromInputs("PORTFOLIO_HEALTH_V1", input, "portfolio_health_label");
     public static Dictionary<string, object?> RsV2Fusion(IReadOnlyDictionary<string, object?> input)

@@ -53,7 +53,7 @@ public class PipelineOrchestrator
         }
 
         totalSw.Stop();
-        result.Gate = "PASS";
+        result.Gate = result.Steps.All(s => s.Success) ? "PASS" : "FAIL";
         result.TotalElapsedMilliseconds = totalSw.Elapsed.TotalMilliseconds;
 
         // Export contract report

@@ -20,7 +20,7 @@ public class ResetPasswordEndpoint : Endpoint<ResetPasswordRequest, ResetPasswor
     public override void Configure()
     {
         Post("/api/admin/reset-password");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
     }
 
     public override async Task HandleAsync(ResetPasswordRequest req, CancellationToken ct)

@@ -77,7 +77,7 @@ public class GetUsersEndpoint : EndpointWithoutRequest<List<UserDto>>
     public override void Configure()
     {
         Get("/api/users");
-        AllowAnonymous();
+        AuthSchemes("AdminCookie");
 
         Description(b => b.Produces<List<UserDto>>(200)
                           .Produces(500));
@@ -119,7 +119,7 @@ public class CreateUserEndpoint : Endpoint<CreateUserRequest, UserDto>
     public override void Configure()
     {
         Post("/api/users");
-        AllowAnonymous();
+        AllowAnonymous(); // only the first account may be created without signing in (see HandleAsync)
 
         Description(b => b.Produces<UserDto>(200)
                           .Produces(400)
@@ -130,6 +130,12 @@ public class CreateUserEndpoint : Endpoint<CreateUserRequest, UserDto>
     {
         try
         {
+            if (User.Identity?.IsAuthenticated != true && (await _repo.GetAccountsAsync()).Any())
+            {
+                await SendUnauthorizedAsync(ct);
+                return;
+            }
+
             var existing = await _repo.GetAccountByUsernameAsync(req.Username.Trim());
             if (existing != null)
             {
@@ -138,7 +144,7 @@ public class CreateUserEndpoint : Endpoint<CreateUserRequest, UserDto>
                 return;
             }
 
-            var passwordHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(req.Password)));
+            var passwordHash = BCrypt.Net.BCrypt.HashPassword(req.Password);
             var now = DateTimeOffset.UtcNow.ToString("O");
 
             var newAccount = new WorkspaceAccount

@@ -39,6 +39,8 @@ public class IndexModel : PageModel
 
     public async Task OnGetAsync(string? tableName)
     {
+        ErrorMessage = TempData[nameof(ErrorMessage)] as string;
+        SuccessMessage = TempData[nameof(SuccessMessage)] as string;
         await LoadTableListAsync();
 
         if (!string.IsNullOrEmpty(tableName))
@@ -88,7 +90,7 @@ public class IndexModel : PageModel
                 // Clean escaping of column names to prevent possible injection
                 var paramName = $"@p{parameters.Count}";
                 setClauses.Add($"\"{key.Replace("\"", "\"\"")}\" = {paramName}");
-                parameters.Add(new NpgsqlParameter(paramName, NpgsqlTypes.NpgsqlDbType.Text) { Value = val ?? (object)DBNull.Value });
+                parameters.Add(new NpgsqlParameter(paramName, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = val == "null" ? DBNull.Value : val });
             }
 
             if (setClauses.Count > 0 && !string.IsNullOrEmpty(pkColumn))
@@ -97,7 +99,7 @@ public class IndexModel : PageModel
 
                 using var cmd = new NpgsqlCommand(udateQuery, (NpgsqlConnection)conn);
                 foreach (var p in parameters) cmd.Parameters.Add(p);
-                cmd.Parameters.Add(new NpgsqlParameter("@pk_val", NpgsqlTypes.NpgsqlDbType.Text) { Value = pkValue });
+                cmd.Parameters.Add(new NpgsqlParameter("@pk_val", NpgsqlTypes.NpgsqlDbType.Unknown) { Value = pkValue });
 
                 await cmd.ExecuteNonQueryAsync();
                 SuccessMessage = "행 데이터가 성공적으로 수정되었습니다.";
@@ -109,6 +111,8 @@ public class IndexModel : PageModel
             ErrorMessage = $"저장 실패: {ex.Message}";
         }
 
+        TempData[nameof(ErrorMessage)] = ErrorMessage;
+        TempData[nameof(SuccessMessage)] = SuccessMessage;
         return RedirectToPage(new { tableName });
     }
 
@@ -143,7 +147,7 @@ public class IndexModel : PageModel
                 var paramName = $"@p{parameters.Count}";
                 insertKeys.Add($"\"{key.Replace("\"", "\"\"")}\"");
                 placeholderKeys.Add(paramName);
-                parameters.Add(new NpgsqlParameter(paramName, NpgsqlTypes.NpgsqlDbType.Text) { Value = val ?? (object)DBNull.Value });
+                parameters.Add(new NpgsqlParameter(paramName, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = val ?? (object)DBNull.Value });
             }
 
             if (insertKeys.Count > 0)
@@ -163,6 +167,8 @@ public class IndexModel : PageModel
             ErrorMessage = $"추가 실패: {ex.Message}";
         }
 
+        TempData[nameof(ErrorMessage)] = ErrorMessage;
+        TempData[nameof(SuccessMessage)] = SuccessMessage;
         return RedirectToPage(new { tableName });
     }
 

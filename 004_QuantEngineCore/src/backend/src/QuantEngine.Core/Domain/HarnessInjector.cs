@@ -106,8 +106,8 @@ namespace QuantEngine.Core.Domain
             }
 
             // 2. Default metrics placeholders if absent
-            injected["data_freshness_status"] = "FRESH";
-            injected["intraday_scope"] = "INTRADAY_ACTIVE";
+            injected.TryAdd("data_freshness_status", "FRESH");
+            injected.TryAdd("intraday_scope", "INTRADAY_ACTIVE");
 
             foreach (var field in QuantFields)
             {
