@@ -67,13 +67,13 @@ public class Backtester
 
         // 4. 회전율(Turnover Rate) 및 비용 차감(Cost Drag) 산출
         var totalTurnover = trades.Sum(t => (t.EntryPrice * t.Quantity) + (t.ExitPrice * t.Quantity));
-        var totalTransactionFees = trades.Sum(t => t.FeeCost) + (totalTurnover * FeeRateBpsToRatio(20m));
+        var totalTransactionFees = trades.Sum(t => t.FeeCost) + (totalTurnover * FeeRateBpsToRatio(DefaultFeeRateBps + SlippageBps));
         var turnoverRate = initialCapital > 0 ? totalTurnover / initialCapital : 0m;
         var costDragRate = initialCapital > 0 ? totalTransactionFees / initialCapital : 0m;
 
         // 연평균 수익률 정산
         var totalReturn = (dailyPortfolioValues.Last() - dailyPortfolioValues[0]) / dailyPortfolioValues[0];
-        var annualizedReturn = totalReturnsToAnnualized(totalReturn, dailyPortfolioValues.Count);
+        var annualizedReturn = TotalReturnToAnnualized(totalReturn, dailyPortfolioValues.Count);
 
         return new BacktestResult(
             RunId: runId,
@@ -96,7 +96,7 @@ public class Backtester
 
     private static decimal FeeRateBpsToRatio(decimal bps) => bps / 10000m;
 
-    private static decimal totalReturnsToAnnualized(decimal totalReturn, int days)
+    private static decimal TotalReturnToAnnualized(decimal totalReturn, int days)
     {
         if (days <= 0) return 0m;
         var numYears = days / 252.0;

@@ -1,5 +1,3 @@
-using QuantEngine.Core.Interfaces;
-
 namespace QuantEngine.Core.Domain;
 
 public record CalibratedFactorWeight(

@@ -70,7 +70,7 @@ public static class ExitDecisions
         }
         else
         {
-            result.Atr20Pct = hasPrice ? (atr20.GetValueOrDefault() / currentPrice.GetValueOrDefault()) * 100.0 : (double?)null;
+            result.Atr20Pct = hasPrice ? (atr20.GetValueOrDefault() / currentPrice.GetValueOrDefault()) * 100.0 : null;
         }
 
         var entryVal = entryPrice!.Value;

@@ -160,7 +160,7 @@ public static class FactorCalculator
         var alignedIndex = commonDates.Select(d => indexMap[d]).ToList();
 
         double sn = (double)alignedStock[^1].Close;
-        double sc = (double)alignedStock[^(21)].Close;
+        double sc = (double)alignedStock[^21].Close;
         double @in = (double)alignedIndex[^1].Close;
         double ic = (double)alignedIndex[^21].Close;
 

@@ -257,8 +257,8 @@ namespace QuantEngine.Core.Domain
             double profitP = profitPct ?? double.NaN;
             double rwP = rwPartial ?? double.NaN;
             double exitSc = timingExitScore ?? double.NaN;
-            double timeStopDaysTemp = daysToTimeStop ?? double.NaN;
-            double atrTemp = atr20 ?? double.NaN;
+            double timeStopDays = daysToTimeStop ?? double.NaN;
+            double atr = atr20 ?? double.NaN;
 
             string action = "HOLD";
             double ratio = 0;
@@ -285,8 +285,8 @@ namespace QuantEngine.Core.Domain
                 stopLimit = Math.Round(Math.Min(c * 0.995, baseLimit));
             }
 
-            double limitOffset = (!double.IsNaN(atrTemp) && atrTemp > 0) ? (atrTemp * 0.3) : (double.IsNaN(c) ? 0 : c * 0.005);
-            double? normalClose = (!double.IsNaN(c) && c > 0) ? Math.Round(c - limitOffset) : (double?)null;
+            double limitOffset = (!double.IsNaN(atr) && atr > 0) ? (atr * 0.3) : (double.IsNaN(c) ? 0 : c * 0.005);
+            double? normalClose = (!double.IsNaN(c) && c > 0) ? Math.Round(c - limitOffset) : null;
 
             // Decision Flow
             if (timingAction == "STOP_OR_TIME_EXIT_READY" || (!double.IsNaN(rwP) && rwP >= 4))
@@ -399,7 +399,7 @@ namespace QuantEngine.Core.Domain
                 executionWindow = "INTRADAY_LIMIT_OR_CLOSE_REVIEW";
                 orderType = "LIMIT_SELL";
             }
-            else if (!double.IsNaN(timeStopDaysTemp) && timeStopDaysTemp <= 0)
+            else if (!double.IsNaN(timeStopDays) && timeStopDays <= 0)
             {
                 action = "TIME_EXIT_100";
                 ratio = 100;
@@ -410,7 +410,7 @@ namespace QuantEngine.Core.Domain
                 executionWindow = "CLOSE_REVIEW_OR_NEXT_OPEN";
                 orderType = "PROTECTIVE_LIMIT_SELL";
             }
-            else if (!double.IsNaN(timeStopDaysTemp) && timeStopDaysTemp <= 7)
+            else if (!double.IsNaN(timeStopDays) && timeStopDays <= 7)
             {
                 action = "TIME_TRIM_50";
                 ratio = 50;
@@ -421,7 +421,7 @@ namespace QuantEngine.Core.Domain
                 executionWindow = "CLOSE_REVIEW_OR_NEXT_OPEN";
                 orderType = "LIMIT_SELL";
             }
-            else if (!double.IsNaN(timeStopDaysTemp) && timeStopDaysTemp <= 14)
+            else if (!double.IsNaN(timeStopDays) && timeStopDays <= 14)
             {
                 action = "TIME_TRIM_25";
                 ratio = 25;
@@ -572,7 +572,7 @@ namespace QuantEngine.Core.Domain
 
         public static CashShortfallResult ComputeCashShortfallHarness(Dictionary<string, object> asResult, double totalAsset, Dictionary<string, object> cashFloorInfo, double mrsScore)
         {
-            double resolvedTotalAsset = Double.IsFinite(totalAsset) && totalAsset > 0 ? totalAsset : 0;
+            double resolvedTotalAsset = double.IsFinite(totalAsset) && totalAsset > 0 ? totalAsset : 0;
             double currentCash = 0;
             if (asResult.TryGetValue("settlementCashD2Krw", out object cObj))
             {
@@ -642,7 +642,7 @@ namespace QuantEngine.Core.Domain
                     Ticker = ticker,
                     Name = name,
                     Qty = qty,
-                    LimitPrice = limitPrice > 0 ? KrxTickNormalizer.NormalizeTick(limitPrice) : (double?)null,
+                    LimitPrice = limitPrice > 0 ? KrxTickNormalizer.NormalizeTick(limitPrice) : null,
                     PreserveStyle = preserveStyle,
                     PreserveRatio = preserveRatio,
                     ExpectedKrw = Math.Round(expectedKrw)

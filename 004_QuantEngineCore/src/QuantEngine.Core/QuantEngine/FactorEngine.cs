@@ -85,7 +85,7 @@ public class FactorEngine
         var recent20Volumes = volumes.TakeLast(20).ToList();
         var avgVolume = recent20Volumes.Average();
 
-        return (double)recent20Volumes.Last() / (double)avgVolume;
+        return recent20Volumes.Last() / avgVolume;
     }
 
     /// <summary>

@@ -64,8 +64,8 @@ public class GameTheoreticPortfolio
         
         var adjustedAssets = baseAllocation.Assets.Select(entry =>
         {
-            double isVolatile = entry.RiskLevel / 0.20; // Normalized volatility
-            double adjustment = sentimentScore * (1 - 1 / (1 + isVolatile));
+            double normalizedVolatility = entry.RiskLevel / 0.20; // Normalized volatility
+            double adjustment = sentimentScore * (1 - 1 / (1 + normalizedVolatility));
             
             return entry with
             {

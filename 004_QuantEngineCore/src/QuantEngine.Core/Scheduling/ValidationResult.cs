@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace QuantEngine.Core.Scheduling
 {
     /// <summary>
-    /// 数据验证任务返回结果（供调度器使用）
+    /// Result of a data validation job (used by the scheduler).
     /// </summary>
     public class ValidationResult
     {
