@@ -4,7 +4,7 @@
 CREATE SCHEMA IF NOT EXISTS quantengine;
 CREATE SCHEMA IF NOT EXISTS engine_history;
 
--- QuantRepository.cs (WorkspaceRepository)
+-- WorkspaceRepository
 CREATE TABLE IF NOT EXISTS quantengine.workspace_account (
     ordinal INTEGER NOT NULL DEFAULT 0,
     username TEXT PRIMARY KEY,
