@@ -35,12 +35,12 @@ namespace QuantEngine.Application.Services
             if (payload == null)
                 return null;
 
-            var queue = new Stack<object>();
-            queue.Push(payload);
+            var stack = new Stack<object>();
+            stack.Push(payload);
 
-            while (queue.Count > 0)
+            while (stack.Count > 0)
             {
-                var current = queue.Pop();
+                var current = stack.Pop();
 
                 if (current is Dictionary<string, object> dict)
                 {
@@ -53,7 +53,7 @@ namespace QuantEngine.Application.Services
                     foreach (var val in dict.Values)
                     {
                         if (val != null)
-                            queue.Push(val);
+                            stack.Push(val);
                     }
                 }
                 else if (current is List<object> list)
@@ -61,7 +61,7 @@ namespace QuantEngine.Application.Services
                     foreach (var item in list)
                     {
                         if (item != null)
-                            queue.Push(item);
+                            stack.Push(item);
                     }
                 }
             }

@@ -208,7 +208,7 @@ public class KisDataCollectionOrchestrator : ICollectionOrchestrator
     private readonly ICollectionReadRepository _readRepository;
     private readonly PriceDataNormalizer _normalizer;
     private readonly SourcePriorityResolver _priorityResolver;
-    private readonly Microsoft.Extensions.Logging.ILogger<KisDataCollectionOrchestrator> _logger;
+    private readonly ILogger<KisDataCollectionOrchestrator> _logger;
     private readonly IRuntimeAuditTrailService _auditTrail;
     private static readonly object LineageFileLock = new();
 
@@ -223,7 +223,7 @@ public class KisDataCollectionOrchestrator : ICollectionOrchestrator
         ICollectionReadRepository readRepository,
         PriceDataNormalizer normalizer,
         SourcePriorityResolver priorityResolver,
-        Microsoft.Extensions.Logging.ILogger<KisDataCollectionOrchestrator> logger,
+        ILogger<KisDataCollectionOrchestrator> logger,
         IRuntimeAuditTrailService auditTrail)
     {
         _kisApiClient = kisApiClient;
@@ -361,9 +361,6 @@ public class KisDataCollectionOrchestrator : ICollectionOrchestrator
 
                     rows.Add(normalized);
                     result.SuccessCount++;
-                    
-                    // Reset cache holder
-                    cachedSnapshot = null;
                 }
                 catch (Exception ex)
                 {
