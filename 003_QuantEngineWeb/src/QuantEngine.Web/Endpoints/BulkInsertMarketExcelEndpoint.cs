@@ -38,7 +38,7 @@ public class BulkInsertMarketExcelEndpoint : EndpointWithoutRequest
         
         // 1. Memory 버퍼 팽창 억제를 위해 파일 스트림을 열어 리더에 연결 (Pipeline Streaming)
         using var fileStream = uploadedFile.OpenReadStream();
-        using var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(fileStream);
+        using var reader = ExcelReaderFactory.CreateReader(fileStream);
 
         await using var conn = new NpgsqlConnection(_connectionString);
         await conn.OpenAsync(ct);

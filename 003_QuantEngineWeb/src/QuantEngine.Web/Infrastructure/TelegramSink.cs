@@ -26,7 +26,7 @@ public class TelegramSink : ILogEventSink
         if (logEvent.Level >= LogEventLevel.Error)
         {
             var sb = new StringBuilder();
-            sb.AppendLine($"🚨 **QuantEngine Error Log**");
+            sb.AppendLine("🚨 **QuantEngine Error Log**");
             sb.AppendLine($"• Timestamp: {logEvent.Timestamp:yyyy-MM-dd HH:mm:ss}");
             sb.AppendLine($"• Level: {logEvent.Level}");
             sb.AppendLine($"• Message: {EscapeMarkdown(logEvent.RenderMessage())}");

@@ -174,8 +174,7 @@ public class SchedulerService
     private static string? FindGatherTradingDataJson()
     {
         // Search outward from the app's base directory up to the .git root.
-        var dir = AppContext.BaseDirectory;
-        var current = new DirectoryInfo(dir);
+        var current = new DirectoryInfo(AppContext.BaseDirectory);
         while (current != null)
         {
             var candidate = Path.Combine(current.FullName, "GatherTradingData.json");

@@ -8,14 +8,14 @@ namespace QuantEngine.Web.Pages.Admin.Collection;
 [Authorize(AuthenticationSchemes = "AdminCookie")]
 public class IndexModel : PageModel
 {
-    private readonly QuantEngine.Application.Interfaces.ICollectionReadModelService _collectionReadModelService;
+    private readonly ICollectionReadModelService _collectionReadModelService;
     private readonly ILogger<IndexModel> _logger;
 
     public List<CollectionRunRecord> Runs { get; set; }
     public List<PriceHistorySummaryRecord> HistorySummary { get; set; }
     public string? Message { get; set; }
 
-    public IndexModel(QuantEngine.Application.Interfaces.ICollectionReadModelService collectionReadModelService, ILogger<IndexModel> logger)
+    public IndexModel(ICollectionReadModelService collectionReadModelService, ILogger<IndexModel> logger)
     {
         _collectionReadModelService = collectionReadModelService;
         _logger = logger;

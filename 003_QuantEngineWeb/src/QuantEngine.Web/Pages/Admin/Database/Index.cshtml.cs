@@ -95,9 +95,9 @@ public class IndexModel : PageModel
 
             if (setClauses.Count > 0 && !string.IsNullOrEmpty(pkColumn))
             {
-                string udateQuery = $"UPDATE {tableName} SET {string.Join(", ", setClauses)} WHERE \"{pkColumn.Replace("\"", "\"\"")}\" = @pk_val";
+                string updateQuery = $"UPDATE {tableName} SET {string.Join(", ", setClauses)} WHERE \"{pkColumn.Replace("\"", "\"\"")}\" = @pk_val";
 
-                using var cmd = new NpgsqlCommand(udateQuery, (NpgsqlConnection)conn);
+                using var cmd = new NpgsqlCommand(updateQuery, (NpgsqlConnection)conn);
                 foreach (var p in parameters) cmd.Parameters.Add(p);
                 cmd.Parameters.Add(new NpgsqlParameter("@pk_val", NpgsqlTypes.NpgsqlDbType.Unknown) { Value = pkValue });
 

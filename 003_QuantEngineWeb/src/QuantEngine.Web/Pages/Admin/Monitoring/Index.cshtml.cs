@@ -42,7 +42,7 @@ public class IndexModel : PageModel
             // Calculate 24h statistics
             var last24h = DateTime.UtcNow.AddHours(-24);
             var last24hRuns = recentRuns
-                .Where(r => DateTime.TryParse(r.StartedAt?.ToString(), out var dt) && dt >= last24h)
+                .Where(r => DateTime.TryParse(r.StartedAt, out var dt) && dt >= last24h)
                 .ToList();
 
             TotalRuns24h = last24hRuns.Count;
