@@ -114,15 +114,15 @@ public static class FactorCalculator
 
         for (int i = Math.Max(1, alignedStock.Count - 60); i < alignedStock.Count; i++)
         {
-            double sc = (double)alignedStock[i - 1].Close;
-            double sn = (double)alignedStock[i].Close;
-            double ic = (double)alignedIndex[i - 1].Close;
-            double @in = (double)alignedIndex[i].Close;
+            double stockPast = (double)alignedStock[i - 1].Close;
+            double stockNow = (double)alignedStock[i].Close;
+            double indexPast = (double)alignedIndex[i - 1].Close;
+            double indexNow = (double)alignedIndex[i].Close;
 
-            if (sc > 0 && ic > 0)
+            if (stockPast > 0 && indexPast > 0)
             {
-                stockReturns.Add((sn - sc) / sc);
-                indexReturns.Add((@in - ic) / ic);
+                stockReturns.Add((stockNow - stockPast) / stockPast);
+                indexReturns.Add((indexNow - indexPast) / indexPast);
             }
         }
 
@@ -159,15 +159,15 @@ public static class FactorCalculator
         var alignedStock = commonDates.Select(d => stockMap[d]).ToList();
         var alignedIndex = commonDates.Select(d => indexMap[d]).ToList();
 
-        double sn = (double)alignedStock[^1].Close;
-        double sc = (double)alignedStock[^21].Close;
-        double @in = (double)alignedIndex[^1].Close;
-        double ic = (double)alignedIndex[^21].Close;
+        double stockNow = (double)alignedStock[^1].Close;
+        double stockPast = (double)alignedStock[^21].Close;
+        double indexNow = (double)alignedIndex[^1].Close;
+        double indexPast = (double)alignedIndex[^21].Close;
 
-        if (sc <= 0 || ic <= 0) return 0;
+        if (stockPast <= 0 || indexPast <= 0) return 0;
 
-        double stockRet = ((sn - sc) / sc) * 100;
-        double indexRet = ((@in - ic) / ic) * 100;
+        double stockRet = ((stockNow - stockPast) / stockPast) * 100;
+        double indexRet = ((indexNow - indexPast) / indexPast) * 100;
 
         return stockRet - indexRet;
     }
