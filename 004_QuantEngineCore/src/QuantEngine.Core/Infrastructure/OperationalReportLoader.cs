@@ -21,9 +21,9 @@ public static class OperationalReportLoader
         {
             foreach (var item in sectionsElement.EnumerateArray())
             {
-                var name = item.TryGetProperty("name", out var name0) ? (name0.GetString() ?? string.Empty) : string.Empty;
-                var title = item.TryGetProperty("title", out var title0) ? (title0.GetString() ?? string.Empty) : string.Empty;
-                var markdown = item.TryGetProperty("markdown", out var md0) ? (md0.GetString() ?? string.Empty) : string.Empty;
+                var name = item.TryGetProperty("name", out var nameElement) ? (nameElement.GetString() ?? string.Empty) : string.Empty;
+                var title = item.TryGetProperty("title", out var titleElement) ? (titleElement.GetString() ?? string.Empty) : string.Empty;
+                var markdown = item.TryGetProperty("markdown", out var markdownElement) ? (markdownElement.GetString() ?? string.Empty) : string.Empty;
                 sections.Add(new OperationalReportSection(name, title, Preview(markdown)));
             }
         }
