@@ -64,7 +64,7 @@ public class GameTheoreticPortfolio
         
         var adjustedAssets = baseAllocation.Assets.Select(entry =>
         {
-            double normalizedVolatility = entry.RiskLevel / 0.20; // Normalized volatility
+            double normalizedVolatility = entry.RiskLevel / 0.20;
             double adjustment = sentimentScore * (1 - 1 / (1 + normalizedVolatility));
             
             return entry with
