@@ -76,13 +76,13 @@ public class KisApiClient : IKisApiClient
         }
     }
 
-    private async Task<string> IssueOrReuseTokenAsync()
+    private async Task<string> IssueOrReuseTokenAsync(KisCredentials creds)
     {
         using var conn = _dbConnectionFactory.CreateConnection();
         conn.Open();
 
         var row = await conn.QueryFirstOrDefaultAsync<(string? access_token, string? expires_at)>(
-            "SELECT access_token, expires_at FROM quantengine.kis_tokens WHERE account = @Account", new { Account = _creds.Account });
+            "SELECT access_token, expires_at FROM quantengine.kis_tokens WHERE account = @Account", new { Account = creds.Account });
 
         if (row.access_token != null && row.expires_at != null && DateTime.TryParse(row.expires_at, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var expiresAt))
         {
@@ -92,12 +92,12 @@ public class KisApiClient : IKisApiClient
             }
         }
 
-        var path = _creds.Domain + "/oauth2/tokenP";
+        var path = creds.Domain + "/oauth2/tokenP";
         var payload = new
         {
             grant_type = "client_credentials",
-            appkey = _creds.AppKey,
-            appsecret = _creds.AppSecret
+            appkey = creds.AppKey,
+            appsecret = creds.AppSecret
         };
 
         var response = await _httpClient.PostAsJsonAsync(path, payload);
@@ -120,7 +120,7 @@ public class KisApiClient : IKisApiClient
 
         await conn.ExecuteAsync(sql, new
         {
-            Account = _creds.Account,
+            Account = creds.Account,
             AccessToken = accessToken,
             ExpiresAt = newExpiresAt.ToString("o"),
             UpdatedAt = DateTime.UtcNow.ToString("o")
@@ -129,11 +129,12 @@ public class KisApiClient : IKisApiClient
         return accessToken;
     }
 
-    private async Task<string> SendRequestAsync(string path, string trId, Dictionary<string, string> queryParams)
+    private async Task<string> SendRequestAsync(string path, string trId, Dictionary<string, string> queryParams, string account)
     {
         AssertReadOnly(path, trId);
+        var creds = account == _creds.Account ? _creds : KisCredentials.Load(account);
 
-        var accessToken = await IssueOrReuseTokenAsync();
+        var accessToken = await IssueOrReuseTokenAsync(creds);
 
         var query = new List<string>();
         foreach (var kvp in queryParams)
@@ -141,14 +142,14 @@ public class KisApiClient : IKisApiClient
             query.Add($"{Uri.EscapeDataString(kvp.Key)}={Uri.EscapeDataString(kvp.Value)}");
         }
         var queryString = string.Join("&", query);
-        var url = _creds.Domain + path + "?" + queryString;
+        var url = creds.Domain + path + "?" + queryString;
 
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Accept.Clear();
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         request.Headers.Add("authorization", "Bearer " + accessToken);
-        request.Headers.Add("appkey", _creds.AppKey);
-        request.Headers.Add("appsecret", _creds.AppSecret);
+        request.Headers.Add("appkey", creds.AppKey);
+        request.Headers.Add("appsecret", creds.AppSecret);
         request.Headers.Add("tr_id", trId);
         request.Headers.Add("custtype", "P");
 
@@ -164,7 +165,7 @@ public class KisApiClient : IKisApiClient
         {
             { "FID_COND_MRKT_DIV_CODE", "J" },
             { "FID_INPUT_ISCD", code }
-        });
+        }, account);
         return JsonSerializer.Deserialize<Dictionary<string, object>>(raw) ?? new();
     }
 
@@ -174,7 +175,7 @@ public class KisApiClient : IKisApiClient
         {
             { "FID_COND_MRKT_DIV_CODE", "J" },
             { "FID_INPUT_ISCD", code }
-        });
+        }, account);
         return JsonSerializer.Deserialize<Dictionary<string, object>>(raw) ?? new();
     }
 
@@ -186,7 +187,7 @@ public class KisApiClient : IKisApiClient
             { "FID_INPUT_ISCD", code },
             { "FID_INPUT_DATE_1", startDate },
             { "FID_INPUT_DATE_2", endDate }
-        });
+        }, account);
         return JsonSerializer.Deserialize<Dictionary<string, object>>(raw) ?? new();
     }
 
@@ -200,7 +201,7 @@ public class KisApiClient : IKisApiClient
             { "FID_INPUT_DATE_2", endDate },
             { "FID_PERIOD_DIV_CODE", period },
             { "FID_ORG_ADJ_PRC", "0" }
-        });
+        }, account);
         return JsonSerializer.Deserialize<Dictionary<string, object>>(raw) ?? new();
     }
 
@@ -210,7 +211,7 @@ public class KisApiClient : IKisApiClient
         {
             { "FID_COND_MRKT_DIV_CODE", "J" },
             { "FID_INPUT_ISCD", code }
-        });
+        }, account);
         return JsonSerializer.Deserialize<Dictionary<string, object>>(raw) ?? new();
     }
 }
