@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -6,6 +7,8 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using QuantEngine.Application.Interfaces;
 using QuantEngine.Application.Services;
+using QuantEngine.Core.Interfaces;
+using QuantEngine.Core.Models;
 using Xunit;
 
 namespace QuantEngine.Tests;
@@ -82,10 +85,37 @@ public class CollectionTests
         var askedDay = localToday < AppFixture.KstToday ? localToday : AppFixture.KstToday;
         Assert.Equal(2.5 + AppFixture.KstToday.DayNumber - askedDay.DayNumber, snapshot["short_turnover_share"].GetDouble());
         Assert.Equal("OK", snapshot["price_status"].GetString());
+        using (var scope = _app.Factory.Services.CreateScope())
+        {
+            var source = await new KisApiPriceSource(scope.ServiceProvider.GetRequiredService<IKisApiClient>()).GetPriceDataAsync("900001", "mock");
+            Assert.Equal(snapshot["short_turnover_share"].GetDouble(), double.Parse(source.ShortSaleRaw["ssts_vol_rlim"]!.ToString()!, CultureInfo.InvariantCulture));
+        }
 
         var day = AppFixture.KstToday.ToDateTime(TimeOnly.MinValue);
         Assert.Equal(1L, await AppFixture.ScalarAsync<long>("SELECT COUNT(*) FROM quantengine.price_history_daily WHERE ticker = '900001' AND trade_date = @day", new { day }));
         Assert.Equal(0L, await AppFixture.ScalarAsync<long>("SELECT COUNT(*) FROM quantengine.price_history_daily WHERE ticker = '900002'"));
+    }
+
+    [Fact]
+    public void Normalizer_reads_dot_decimals_in_a_comma_culture_and_takes_naver_prices_only_when_asked()
+    {
+        var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+        commaCulture.NumberFormat.NumberGroupSeparator = ".";
+        var normalizer = new PriceDataNormalizer(new SourcePriorityResolver());
+        var naver = new PriceSourceResult { Status = "OK", CurrentPrice = 9999 };
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = commaCulture;
+        try
+        {
+            var row = new Dictionary<string, object?> { ["Ticker"] = "005930", ["close"] = "70000.5" };
+            Assert.Equal(70000.5, normalizer.NormalizeCollectionRow(row, null, naver).Normalized["current_price"]);
+            Assert.Equal(9999.0, normalizer.NormalizeCollectionRow(row, null, naver, includeNaver: true).Normalized["current_price"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 
     [Fact]

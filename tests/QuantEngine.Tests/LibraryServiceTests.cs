@@ -100,6 +100,9 @@ public class LibraryServiceTests
             Assert.Equal(("LOSS", -0.01m), ((string)outcome.outcome_class, (decimal)outcome.excess_return));
         }
         await Assert.ThrowsAsync<ArgumentException>(() => learning.RecordDecisionAsync(decisionKey, DateTimeOffset.UtcNow, "", "BUY", "PASS", null, "v1", Array.Empty<FactorEvidenceInput>()));
+        var blankRoleKey = NewId("learn");
+        await Assert.ThrowsAsync<ArgumentException>(() => learning.RecordDecisionAsync(blankRoleKey, DateTimeOffset.UtcNow, "000660", "BUY", "PASS", null, "v1", new[] { Evidence("rs_20d") with { Role = " " } }));
+        Assert.Equal(0L, await AppFixture.ScalarAsync<long>("SELECT COUNT(*) FROM engine_history.decision_event WHERE decision_key = @blankRoleKey", new { blankRoleKey }));
 
         var path = Path.Combine(Path.GetTempPath(), NewId("dataset") + ".json");
         await new LearningDatasetService(new LearningDatasetReader(_db)).ExportJsonAsync(path, 10_000);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace QuantEngine.Application.Services
 {
@@ -19,7 +20,7 @@ namespace QuantEngine.Application.Services
                 if (string.IsNullOrEmpty(strVal))
                     return null;
 
-                return double.Parse(strVal);
+                return double.Parse(strVal, CultureInfo.InvariantCulture);
             }
             catch
             {

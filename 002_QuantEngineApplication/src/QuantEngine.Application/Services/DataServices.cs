@@ -3,6 +3,7 @@ using QuantEngine.Application.Models;
 using QuantEngine.Core.Interfaces;
 using QuantEngine.Core.Models;
 using Microsoft.Extensions.Logging;
+using System.Globalization;
 using System.Text.Json;
 
 namespace QuantEngine.Application.Services;
@@ -86,7 +87,7 @@ public class KisApiPriceSource : IPriceSource
                 }
                 
                 result.ShortSaleStatus = "OK";
-                result.ShortSaleRaw = rows.FirstOrDefault() as Dictionary<string, object?> ?? new();
+                result.ShortSaleRaw = rows.FirstOrDefault() is JsonElement first ? JsonSerializer.Deserialize<Dictionary<string, object?>>(first.GetRawText()) ?? new() : rows.FirstOrDefault() as Dictionary<string, object?> ?? new();
             }
             catch (Exception)
             {
@@ -167,7 +168,7 @@ public class KisApiPriceSource : IPriceSource
         try
         {
             var valueString = value.ToString()?.Replace(",", "").Replace("%", "");
-            return double.TryParse(valueString, out var result) ? result : null;
+            return double.TryParse(valueString, CultureInfo.InvariantCulture, out var result) ? result : null;
         }
         catch
         {

@@ -27,6 +27,7 @@ public sealed class DecisionLearningService
         action = RequireValue(action, nameof(action));
         gate = RequireValue(gate, nameof(gate));
         sourceVersion = RequireValue(sourceVersion, nameof(sourceVersion));
+        var normalizedFactors = (factors ?? throw new ArgumentNullException(nameof(factors))).Select(NormalizeFactor).ToList();
 
         var decisionId = await _store.AppendDecisionAsync(new DecisionEventRecord(
             decisionKey,
@@ -39,9 +40,8 @@ public sealed class DecisionLearningService
             SerializeJson(trace),
             SerializeJson(provenance)));
 
-        foreach (var factor in factors ?? throw new ArgumentNullException(nameof(factors)))
+        foreach (var normalizedFactor in normalizedFactors)
         {
-            var normalizedFactor = NormalizeFactor(factor);
             var sourceId = await _store.AppendSourceObservationAsync(new SourceObservationRecord(
                 normalizedFactor.ObservedAt,
                 instrumentId,

@@ -12,7 +12,8 @@ public class GatherTradingDataParser
         }
             
         string jsonText = File.ReadAllText(jsonFilePath);
-        return ParseGatherTradingData(JsonDocument.Parse(jsonText));
+        using var document = JsonDocument.Parse(jsonText);
+        return ParseGatherTradingData(document);
     }
 
     public List<Dictionary<string, object>> ParseGatherTradingData(JsonDocument json)

@@ -32,7 +32,7 @@ public class PriceDataNormalizer
             MergeSourceFields(normalized, kis, new[] { "relative_return_20d", "volume_ratio_5d", "microstructure_pressure", "short_turnover_share" });
         }
 
-        if (naver?.Status == "OK" || naver?.Status == "DATA_MISSING")
+        if (includeNaver && (naver?.Status == "OK" || naver?.Status == "DATA_MISSING"))
         {
             NormalizedSetDefault(normalized, "naver_price_status", naver.Status);
             NormalizedSetDefault(normalized, "current_price", naver.CurrentPrice);
