@@ -67,8 +67,10 @@ public class CollectionTests
         var response = await client.PostAsync("/api/collection/run", null);
         Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
         var runId = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("runId").GetString()!;
+        var secondRunId = (await (await client.PostAsync("/api/collection/run", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("runId").GetString()!;
+        Assert.NotEqual(runId, secondRunId);
 
-        await AppFixture.WaitUntilAsync(async () => await RunStatusAsync(runId) != null, 120);
+        await AppFixture.WaitUntilAsync(async () => await RunStatusAsync(runId) != null && await RunStatusAsync(secondRunId) != null, 120);
         Assert.Equal("COMPLETED", await RunStatusAsync(runId));
     }
 

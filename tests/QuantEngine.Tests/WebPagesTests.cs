@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using QuantEngine.Application.Services;
@@ -60,11 +61,14 @@ public class WebPagesTests
     {
         var runId = "pages-" + Guid.NewGuid().ToString("N")[..8];
         var now = DateTime.UtcNow.ToString("O");
+        var client = await _app.SignedInAdminAsync("127.0.0.14");
+        var failedBefore = FailedRuns24h(await client.GetStringAsync("/Admin/Monitoring"));
         long decisionRowId;
         using (var scope = _app.Factory.Services.CreateScope())
         {
             var writer = scope.ServiceProvider.GetRequiredService<ICollectionWriteRepository>();
             await writer.SaveRunAsync(new CollectionRunRecord(runId, "RUNNING", now, null, 1, 1, now));
+            await writer.SaveRunAsync(new CollectionRunRecord(runId + "-starting", "RUNNING", now, null, 0, 0, now));
             await writer.SaveSnapshotAsync(new CollectionSnapshotRecord(runId, "data_feed", "777001", "kis_open_api", "{\"current_price\":4321}", now, now));
             await writer.SaveErrorAsync(new CollectionErrorRecord(runId, "kis_collector", "HttpRequestException", "stand-in unreachable " + runId, "777001", now));
             await writer.SavePriceHistoryDailyAsync(new PriceHistoryDailyRecord("777001", new DateOnly(2026, 1, 5), 10, 12, 9, 11, 500, "test"));
@@ -73,18 +77,27 @@ public class WebPagesTests
             await history.AppendDecisionAsync(new FinalDecisionResult { FinalAction = "BUY_STAGE1_READY", PriorityScore = 42, DecisionSource = "RULE_ENGINE" }, instrumentId: runId);
             decisionRowId = await AppFixture.ScalarAsync<long>("SELECT id FROM engine_history.decision_result_history WHERE instrument_id = @runId", new { runId });
         }
+        // One run older than a hundred others.
+        await using (var conn = AppFixture.Db())
+        {
+            await conn.ExecuteAsync(@"INSERT INTO quantengine.kis_collection_runs (run_id, status, started_at, finished_at, total_snapshots, total_errors, updated_at)
+                SELECT @runId || '-old-' || g, 'COMPLETED', CASE WHEN g = 0 THEN '2000-01-01T00:00:00' ELSE '2001-01-01T00:00:00' END, NULL, 1, 0, '2001-01-01T00:00:00'
+                FROM generate_series(0, 100) g", new { runId });
+        }
 
-        var client = await _app.SignedInAdminAsync("127.0.0.14");
         var index = await client.GetStringAsync("/Admin/Collection");
         Assert.Contains($"Detail?runId={runId}", index);
         Assert.Contains("<td>777001</td><td>1</td>", index);
         Assert.Contains("RUNNING", await client.GetStringAsync($"/Admin/Collection/Detail?runId={runId}"));
+        Assert.Contains($"<td>{runId}-old-0</td>", await client.GetStringAsync($"/Admin/Collection/Detail?runId={runId}-old-0"));
+        Assert.True(int.Parse(Regex.Match(await client.GetStringAsync("/Admin/Dashboard"), "Recent runs</th><td>(\\d+)<").Groups[1].Value) >= 2);
         Assert.Contains("4321", await client.GetStringAsync($"/Admin/Collection/Snapshots?runId={runId}"));
         Assert.Contains("stand-in unreachable " + runId, await client.GetStringAsync($"/Admin/Collection/Errors?runId={runId}"));
 
         var monitoring = await client.GetStringAsync("/Admin/Monitoring");
         var ongoing = monitoring[monitoring.IndexOf("Ongoing runs")..monitoring.IndexOf("Recent errors")];
         Assert.Contains(runId, ongoing);
+        Assert.Equal(failedBefore, FailedRuns24h(monitoring));
 
         Assert.Contains($"Detail?id={decisionRowId}", await client.GetStringAsync("/Admin/Decisions"));
         var detail = await client.GetStringAsync($"/Admin/Decisions/Detail?id={decisionRowId}");
@@ -110,6 +123,11 @@ public class WebPagesTests
         });
         Assert.Equal("/Admin/Users", created.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.Redirect, (await AppFixture.SignInAsync(_app.Browser("127.0.0.16"), username, "Created123")).StatusCode);
+        var padded = await AppFixture.PostFormAsync(client, "/Admin/Users/Create", new Dictionary<string, string>
+        {
+            ["Input.Username"] = $" {username} ", ["Input.Password"] = "Replaced123", ["Input.Role"] = "Admin",
+        });
+        Assert.Contains("이미 존재하는 사용자명입니다.", WebUtility.HtmlDecode(await padded.Content.ReadAsStringAsync()));
 
         var tooShort = await AppFixture.PostFormAsync(client, "/Admin/Users/Create", new Dictionary<string, string>
         {
@@ -170,4 +188,7 @@ public class WebPagesTests
         Assert.Contains("행 데이터가 성공적으로 수정되었습니다.", WebUtility.HtmlDecode(await client.GetStringAsync($"/Admin/Database?tableName={typedTable}")));
         Assert.Equal("db-source-2 true", await AppFixture.ScalarAsync<string>($"SELECT source_id || ' ' || (field_value IS NULL) FROM {typedTable} WHERE id = {id}"));
     }
+
+    private static int FailedRuns24h(string monitoringPage) =>
+        int.Parse(Regex.Match(monitoringPage, "failed: (\\d+)").Groups[1].Value);
 }

@@ -85,6 +85,15 @@ public class CollectionRepository : ICollectionReadRepository, ICollectionWriteR
                 LIMIT @Limit", new { limit });
     }
 
+    public async Task<CollectionRunRecord?> GetRunAsync(string runId)
+    {
+        return await QuerySingleOrDefaultAsync<CollectionRunRecord>(@"
+                SELECT run_id as RunId, status, started_at as StartedAt, finished_at as FinishedAt,
+                       total_snapshots as TotalSnapshots, total_errors as TotalErrors, updated_at as UpdatedAt
+                FROM quantengine.kis_collection_runs
+                WHERE run_id = @RunId", new { runId });
+    }
+
     public async Task<List<CollectionSnapshotRecord>> GetRunSnapshotsAsync(string runId)
     {
         return await QueryListAsync<CollectionSnapshotRecord>(@"

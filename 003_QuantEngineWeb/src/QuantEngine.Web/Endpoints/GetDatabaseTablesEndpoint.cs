@@ -52,9 +52,10 @@ public class GetDatabaseTablesEndpoint : EndpointWithoutRequest<DatabaseTablesRe
 
             await SendAsync(new DatabaseTablesResponse { Tables = dbTables.Count > 0 ? dbTables : whitelistedTables }, 200, ct);
         }
-        catch
+        catch (Exception ex)
         {
-            await SendAsync(new DatabaseTablesResponse { Tables = whitelistedTables }, 200, ct);
+            Logger.LogError(ex, "Failed to list database tables");
+            await SendErrorsAsync(500, ct);
         }
     }
 }

@@ -42,7 +42,12 @@ public class ResetPasswordEndpoint : Endpoint<ResetPasswordRequest, ResetPasswor
         account.PasswordHash = passwordHash;
         account.IsActive = "true";
 
-        await _workspaceRepository.UpsertAccountAsync(account);
+        if (!await _workspaceRepository.UpsertAccountAsync(account))
+        {
+            await SendAsync(new ResetPasswordResponse(false, $"Password for user '{req.Username}' could not be saved."), 500, ct);
+            return;
+        }
+
         await SendAsync(new ResetPasswordResponse(true, $"Password for user '{req.Username}' has been successfully reset."), 200, ct);
     }
 }

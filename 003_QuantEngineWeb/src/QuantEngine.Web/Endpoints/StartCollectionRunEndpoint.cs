@@ -32,7 +32,7 @@ public class StartCollectionRunEndpoint : EndpointWithoutRequest<StartCollection
     {
         try
         {
-            string runId = $"api-{DateTime.Now:yyyyMMdd-HHmmss}";
+            string runId = $"api-{DateTime.Now:yyyyMMdd-HHmmss-fff}";
             string accountMode = _configuration["Kis:AccountMode"] ?? "mock";
 
             List<string> tickers = new List<string> { "005930", "000660", "051910", "005380", "010140", "005490" };

@@ -7,6 +7,7 @@ namespace QuantEngine.Core.Interfaces
     public interface ICollectionReadRepository
     {
         Task<List<CollectionRunRecord>> GetRecentRunsAsync(int limit = 20);
+        Task<CollectionRunRecord?> GetRunAsync(string runId);
         Task<List<CollectionSnapshotRecord>> GetRunSnapshotsAsync(string runId);
         Task<List<CollectionErrorRecord>> GetRunErrorsAsync(string runId, int limit = 50);
         Task<CollectionDashboardStateRecord> GetDashboardStateAsync();

@@ -36,8 +36,7 @@ public class DetailModel : PageModel
 
         try
         {
-            var recentRuns = await _collectionRepository.GetRecentRunsAsync(100);
-            Run = recentRuns.FirstOrDefault(r => r.RunId == targetRunId);
+            Run = await _collectionRepository.GetRunAsync(targetRunId);
         }
         catch (Exception ex)
         {

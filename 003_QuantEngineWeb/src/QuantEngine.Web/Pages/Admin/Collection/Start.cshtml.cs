@@ -26,7 +26,7 @@ public class StartModel : PageModel
     {
         try
         {
-            RunId = $"admin-{DateTime.Now:yyyyMMdd-HHmmss}";
+            RunId = $"admin-{DateTime.Now:yyyyMMdd-HHmmss-fff}";
             var accountMode = _configuration["Kis:AccountMode"] ?? "mock";
             var tickers = new List<string> { "005930", "000660", "051910", "005380", "010140", "005490" };
 

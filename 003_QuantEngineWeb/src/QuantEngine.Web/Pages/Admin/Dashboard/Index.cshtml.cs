@@ -101,8 +101,7 @@ public class IndexModel : PageModel
             var accounts = await _workspaceRepository.GetAccountsAsync();
             ActiveUsersCount = accounts.Count(a => string.Equals(a.IsActive, "true", StringComparison.OrdinalIgnoreCase));
 
-            var state = await _collectionReadModelService.GetDashboardStateAsync();
-            RecentRunsCount = string.IsNullOrEmpty(state?.LastRunId) ? 0 : 1;
+            RecentRunsCount = (await _collectionReadModelService.GetRecentRunsAsync()).Count;
             
             IsDatabaseConnected = true;
         }

@@ -9,13 +9,17 @@ namespace QuantEngine.Web.Pages.Admin.Decisions;
 public class IndexModel : PageModel
 {
     private readonly IPostgresqlHistoryStore _historyStore;
+    private readonly ILogger<IndexModel> _logger;
 
     public IReadOnlyList<IDictionary<string, object?>> Decisions { get; private set; }
         = Array.Empty<IDictionary<string, object?>>();
 
-    public IndexModel(IPostgresqlHistoryStore historyStore)
+    public string? ErrorMessage { get; private set; }
+
+    public IndexModel(IPostgresqlHistoryStore historyStore, ILogger<IndexModel> logger)
     {
         _historyStore = historyStore;
+        _logger = logger;
     }
 
     public async Task OnGetAsync()
@@ -24,8 +28,10 @@ public class IndexModel : PageModel
         {
             Decisions = await _historyStore.SnapshotAsync("decision_result_history", 100);
         }
-        catch
+        catch (Exception ex)
         {
+            _logger.LogError(ex, "Failed to load decision history");
+            ErrorMessage = "의사결정 이력을 불러오지 못했습니다. 서버 로그를 확인하세요.";
             Decisions = Array.Empty<IDictionary<string, object?>>();
         }
     }

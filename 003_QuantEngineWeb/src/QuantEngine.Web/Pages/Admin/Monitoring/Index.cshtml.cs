@@ -47,7 +47,7 @@ public class IndexModel : PageModel
 
             TotalRuns24h = last24hRuns.Count;
             SuccessRuns24h = last24hRuns.Count(r => string.Equals(r.Status, "completed", StringComparison.OrdinalIgnoreCase) && r.TotalSnapshots > 0);
-            FailedRuns24h = last24hRuns.Count(r => string.Equals(r.Status, "failed", StringComparison.OrdinalIgnoreCase) || r.TotalSnapshots == 0);
+            FailedRuns24h = last24hRuns.Count(r => string.Equals(r.Status, "failed", StringComparison.OrdinalIgnoreCase) || (r.TotalSnapshots == 0 && !string.Equals(r.Status, "running", StringComparison.OrdinalIgnoreCase)));
 
             // Get recent errors from collection runs
             var allErrors = new List<CollectionErrorRecord>();

@@ -41,7 +41,7 @@ public class CreateModel : PageModel
         try
         {
             // Check if username already exists
-            var existingUser = await _workspaceRepository.GetAccountByUsernameAsync(Input.Username);
+            var existingUser = await _workspaceRepository.GetAccountByUsernameAsync(Input.Username.Trim());
             if (existingUser != null)
             {
                 ModelState.AddModelError(string.Empty, "이미 존재하는 사용자명입니다.");
