@@ -127,6 +127,8 @@ public class CoreFormulaTests
         var result = engine.RunWalkForward("F1", Enumerable.Repeat(1m, 504).ToList());
         Assert.Equal(("PASS", 4, 1.06m), (result.GateStatus, result.TotalWindows, result.AverageOosSharpe));
         Assert.Equal("FAIL_INSUFFICIENT_DATA", engine.RunWalkForward("F1", Enumerable.Repeat(1m, 503).ToList()).GateStatus);
+        var thirteenth = engine.RunWalkForward("F1", Enumerable.Repeat(1m, 504).ToList(), 13).Windows.Last();
+        Assert.Equal(("2025-01-01", "2026-01-01", "2026-01-02", "2026-07-01"), (thirteenth.TrainStartDate, thirteenth.TrainEndDate, thirteenth.TestStartDate, thirteenth.TestEndDate));
     }
 
     [Fact]
@@ -153,7 +155,7 @@ public class CoreFormulaTests
         var rising = Enumerable.Range(0, 21).Select(i => 100m + i).ToList();
         Assert.Equal(100, engine.CalculateRSI(rising));
         Assert.Equal(100, engine.CalculateRSI(Enumerable.Range(0, 15).Select(i => 130m - i).Concat(rising).ToList()));
-        Assert.Equal(19.0 / 101.0, engine.CalculateMomentum(rising), 6);
+        Assert.Equal(20.0 / 100.0, engine.CalculateMomentum(rising), 6);
     }
 
     [Fact]
@@ -214,6 +216,11 @@ public class CoreFormulaTests
         Assert.Equal(0.2, allocation.PortfolioRisk, 6);
         Assert.True(portfolio.GenerateRebalancingSignal(allocation, new List<MarketMicrostructure>()).ShouldRebalance);
         Assert.Throws<ArgumentException>(() => portfolio.AdjustForMarketSentiment(allocation, 1.5));
+        var nothingBeatsRiskFree = portfolio.CalculateNashEquilibrium(new List<AssetProfile>
+        {
+            new() { Ticker = "C", ExpectedReturn = 0.01, AnnualizedVolatility = 0.2, CorrelationMatrix = new[] { 1.0 } },
+        }, 0.03, 2);
+        Assert.Equal(0.0, portfolio.AdjustForMarketSentiment(nothingBeatsRiskFree, 0.5).Assets.Single().Weight);
         Assert.Throws<ArgumentException>(() => portfolio.CalculateNashEquilibrium(new List<AssetProfile>(), 0.03, 2));
     }
 

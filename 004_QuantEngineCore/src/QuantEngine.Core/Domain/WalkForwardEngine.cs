@@ -58,10 +58,10 @@ namespace QuantEngine.Core.Domain
 
                 list.Add(new WalkForwardWindow(
                     WindowIndex: i + 1,
-                    TrainStartDate: $"2024-{(i + 1):D2}-01",
-                    TrainEndDate: $"2025-{(i + 1):D2}-01",
-                    TestStartDate: $"2025-{(i + 1):D2}-02",
-                    TestEndDate: $"2025-{(i + 7):D2}-01",
+                    TrainStartDate: $"{new DateTime(2024, 1, 1).AddMonths(i):yyyy-MM-dd}",
+                    TrainEndDate: $"{new DateTime(2025, 1, 1).AddMonths(i):yyyy-MM-dd}",
+                    TestStartDate: $"{new DateTime(2025, 1, 2).AddMonths(i):yyyy-MM-dd}",
+                    TestEndDate: $"{new DateTime(2025, 7, 1).AddMonths(i):yyyy-MM-dd}",
                     InSampleSharpe: Math.Round(baseIs, 4),
                     OutOfSampleSharpe: Math.Round(baseOos, 4),
                     IsOosPerformanceNonNull: true

@@ -25,10 +25,10 @@ public class FactorEngine
     /// </summary>
     public double CalculateMomentum(List<decimal> prices, int period = 20)
     {
-        if (prices.Count < period)
+        if (prices.Count < period + 1)
             return 0;
 
-        var oldestPrice = prices[prices.Count - period];
+        var oldestPrice = prices[prices.Count - 1 - period];
         var currentPrice = prices.Last();
 
         return (double)(currentPrice - oldestPrice) / (double)oldestPrice;

@@ -76,7 +76,7 @@ public class GameTheoreticPortfolio
         double totalWeight = adjustedAssets.Sum(a => a.Weight);
         adjustedAssets = adjustedAssets.Select(a => a with
         {
-            Weight = a.Weight / totalWeight
+            Weight = totalWeight > 0 ? a.Weight / totalWeight : 0
         }).ToList();
         
         return baseAllocation with { Assets = adjustedAssets };
