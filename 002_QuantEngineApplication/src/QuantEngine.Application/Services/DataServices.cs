@@ -76,10 +76,11 @@ public class KisApiPriceSource : IPriceSource
                 var endDate = DateTime.Now.ToString("yyyyMMdd");
                 var shortData = await _kisApiClient.GetDailyShortSaleAsync(ticker, startDate, endDate, account);
                 var rows = ExtractArray(shortData, "output2");
+                Dictionary<string, object?>? latest = null;
                 
                 if (rows.Count > 0)
                 {
-                    var latest = rows[0] is JsonElement row ? JsonSerializer.Deserialize<Dictionary<string, object?>>(row.GetRawText()) : rows[0] as Dictionary<string, object?>;
+                    latest = rows[0] is JsonElement row ? JsonSerializer.Deserialize<Dictionary<string, object?>>(row.GetRawText()) : rows[0] as Dictionary<string, object?>;
                     if (latest != null)
                     {
                         result.ShortTurnoverShare = CoerceFloat(latest.GetValueOrDefault("ssts_vol_rlim"));
@@ -87,7 +88,7 @@ public class KisApiPriceSource : IPriceSource
                 }
                 
                 result.ShortSaleStatus = "OK";
-                result.ShortSaleRaw = rows.FirstOrDefault() is JsonElement first ? JsonSerializer.Deserialize<Dictionary<string, object?>>(first.GetRawText()) ?? new() : rows.FirstOrDefault() as Dictionary<string, object?> ?? new();
+                result.ShortSaleRaw = latest ?? new();
             }
             catch (Exception)
             {
